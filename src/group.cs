@@ -38,6 +38,20 @@ public class RemoteAnimal : Animal {
         x = amount == 1 ? targetX : x + dx * amount; y = amount == 1 ? targetY : y + dy * amount;
     }
 }
+/// <summary>
+/// One afterimage of the trail effect, at a drawn position and pose, stamped with its clock time.
+/// </summary>
+public class EffectPose { public int X, Y, Face, Bob; public long Time; }
+/// <summary>
+/// A raised shield as the service reports it; Start is its raise time rebased onto the local clock.
+/// </summary>
+public class ShieldState { public string id { get; set; } public int dir { get; set; } public int age { get; set; } public long Start; }
+/// <summary>
+/// A fireball from source at (x, y) flying along dir. A shot that meets someone reaches end at hitAge
+/// ms; victim is who it hit, hit numbers that push once, and blocked names the shield that stopped it.
+/// </summary>
+public class FireShot { public string source { get; set; } public double x { get; set; } public double y { get; set; } public int dir { get; set; } public int age { get; set; } public int hitAge { get; set; }
+    public double end { get; set; } public string blocked { get; set; } public string victim { get; set; } public long hit { get; set; } public long Start; }
 public class Welcome : Animal { public string token { get; set; } }
 public class BackgroundInfo { public string id { get; set; } public string name { get; set; } public string png { get; set; } }
 public class BackgroundReply { public BackgroundInfo[] items { get; set; } }
@@ -52,7 +66,10 @@ public static class Office {
     /// Shared by every request; calls longer than 7 seconds end in a TaskCanceledException.
     /// </summary>
     private static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(7) };
-    public const string Site = "https://pets.example/";
+    /// <summary>
+    /// The room service's address; OFFICE_SITE points a run at another one, such as the stand-in.
+    /// </summary>
+    public static readonly string Site = Environment.GetEnvironmentVariable("OFFICE_SITE") ?? "https://pets.example/";
     public static Task<byte[]> Original(int id) { return client.GetByteArrayAsync(Site + "art/" + id); }
     public static async Task<T> Call<T>(object data) {
         var json = new JavaScriptSerializer();
