@@ -22,9 +22,10 @@ public class ChatInput : TextBox {
     static extern uint ImmGetVirtualKey(IntPtr window);
     /// <summary>
     /// EM_SETCUEBANNER with wParam 1 keeps the placeholder visible even while focused; it needs a
-    /// real window handle, so it is sent once the handle exists.
+    /// real window handle, so it is sent once the handle exists. Where user32 has no SendMessage,
+    /// as under Mono, the box goes without the placeholder.
     /// </summary>
-    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); SendMessage(Handle, 0x1501, new IntPtr(1), "말하기…"); }
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); try { SendMessage(Handle, 0x1501, new IntPtr(1), "말하기…"); } catch (TypeLoadException) { } }
     public event Action SubmitRequested;
     public override bool PreProcessMessage(ref Message msg) {
         if (msg.Msg == 0x100) {
