@@ -283,4 +283,80 @@ public class OfficeTests : IClassFixture<Room> {
         buttons.First(button => button.Text == "등록 캐릭터 관리").PerformClick();
         Assert.Equal("웹 사무실에서 등록 캐릭터 관리를 열어 주세요.", note.Text);
     });
+
+    // The rules the jobs rest on, on widgets that need not join: me, the ball and peers are set by hand.
+    static Widget Alone(double x = 100, double y = 200) {
+        var widget = new Widget(); Set(widget, "me", new Welcome { id = "me", x = x, y = y }); Set(widget, "travelDir", 1); return widget;
+    }
+    static long Now(Widget widget) => Get<Stopwatch>(widget, "clock").ElapsedMilliseconds;
+
+    [Fact]
+    public void BallLeavesFastAndRestsAtRangeAlongItsAim() {
+        var ball = new RoomBall { x = 100, y = 50, dx = 3, dy = 4, range = 69, duration = 520, Start = 1000 };
+        Assert.Equal(new PointF(100, 50), ball.Position(900, out var rolled)); Assert.Equal(0, rolled);
+        ball.Position(1260, out rolled); Assert.Equal(51.75, rolled, 2);
+        var rest = ball.Position(9000, out rolled); Assert.Equal(69, rolled); Assert.Equal(141.4, rest.X, 3); Assert.Equal(105.2, rest.Y, 3);
+        Assert.Equal(new PointF(7, 8), new RoomBall { x = 7, y = 8, owner = "me" }.Position(9000, out rolled)); Assert.Equal(0, rolled);
+    }
+
+    [Fact]
+    public void KickReachesSeventeenUnitsPassesAheadOnlyAndChargesTheShot() => Ui(() => {
+        var widget = Alone(); Set(widget, "roomBall", new RoomBall { x = 118, y = 200 });
+        Call(widget, "Kick", false); Assert.Null(Get<RoomBall>(widget, "pendingKick"));
+        Get<Dictionary<string, RemoteAnimal>>(widget, "peers")["behind"] = new RemoteAnimal(new Animal { id = "behind", x = 40, y = 200 });
+        Set(widget, "roomBall", new RoomBall { x = 116, y = 200 }); Call(widget, "Kick", false);
+        var pass = Get<RoomBall>(widget, "pendingKick"); Assert.Equal(1, pass.dx); Assert.Equal(69, pass.range); Assert.Equal(520, pass.duration);
+        Set(widget, "pendingKick", null); Set(widget, "charging", Now(widget) - 425); Call(widget, "Kick", true);
+        var shot = Get<RoomBall>(widget, "pendingKick"); Assert.InRange(shot.range, 190, 192); Assert.InRange(shot.duration, 860, 863);
+    });
+
+    [Fact]
+    public void PeersEaseTowardTheirPositionAndStopOnIt() {
+        var peer = new RemoteAnimal(new Animal { x = 0, y = 0 }); peer.Receive(new Animal { x = 30, y = 0 });
+        peer.Advance(0.1); Assert.Equal(10.8, peer.x, 6); Assert.True(peer.Walking);
+        peer.Advance(1); Assert.Equal(30, peer.x); peer.Advance(0.1); Assert.False(peer.Walking);
+    }
+
+    [Fact]
+    public void EdgesAreSevenPixelsAndResizingKeepsTheRatioAboveTheMinimum() {
+        Assert.Equal(new[] { -1, 0, 1 }, new[] { 6, 7, 377 }.Select(x => (int)Call(null, "Edge", x, 384)));
+        Assert.Equal(new Rectangle(1000, 568, 192, 68), Call(null, "DragBounds", new Rectangle(1000, 500, 384, 136), 0, -1, 0, 300));
+    }
+
+    [Fact]
+    public void ClipsKeepGifDelaysAndReadCatalogPixels() {
+        byte[] Frame(byte delay) => new byte[] { 0x21, 0xF9, 4, 0, delay, 0, 0, 0, 0x2C, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 2, 0x44, 1, 0 };
+        var gif = new byte[] { 0x47, 0x49, 0x46, 0x38, 0x39, 0x61, 1, 0, 1, 0, 0x80, 0, 0, 0, 0, 0, 255, 255, 255 }.Concat(Frame(5)).Concat(Frame(0)).Concat(new byte[] { 0x3B }).ToArray();
+        using (var clip = new PetClip(gif)) { Assert.NotSame(clip.At(0), clip.At(60)); Assert.Same(clip.At(60), clip.At(1330)); Assert.Same(clip.At(0), clip.At(1350)); }
+        var red = Convert.ToBase64String(Enumerable.Repeat(new byte[] { 255, 0, 0, 255 }, 576).SelectMany(pixel => pixel).ToArray());
+        using (var clip = new PetClip(new RegisteredPet { pixels = red })) Assert.Equal(Color.FromArgb(255, 255, 0, 0).ToArgb(), clip.At(0).GetPixel(0, 0).ToArgb());
+        Assert.Throws<FormatException>(() => new PetClip(new RegisteredPet { pixels = Convert.ToBase64String(new byte[12]) }));
+    }
+
+    [Fact]
+    public void EffectsResendUntilAckedAndFireShieldAndPushKeepTheirLimits() => Ui(() => {
+        var widget = Alone(); var me = Me(widget);
+        Call(widget, "StartEffect", 2); Assert.NotNull(Call(widget, "PendingEffect", me));
+        Set(widget, "acknowledgedEffect", me.effectSeq); Assert.Null(Call(widget, "PendingEffect", me));
+        me.effectSeq++; me.EffectStart -= 1920; Assert.Null(Call(widget, "PendingEffect", me));
+        Set(widget, "fireTime", -5000L); Call(widget, "Fire"); Call(widget, "Fire"); Assert.Single(Get<FireShot[]>(widget, "fires"));
+        Call(widget, "ReceiveFire", new[] { new FireShot { source = "other" } }, Now(widget)); Assert.Single(Get<FireShot[]>(widget, "fires"));
+        Call(widget, "RaiseShield"); var shield = Get<Dictionary<string, ShieldState>>(widget, "guards")["me"];
+        Call(widget, "RaiseShield"); Assert.Same(shield, Get<Dictionary<string, ShieldState>>(widget, "guards")["me"]);
+        var hit = new[] { new FireShot { source = "me", victim = "me", hit = 5, dir = -1 } };
+        Call(widget, "ReceiveFire", hit, Now(widget)); Assert.Equal(-18, Get<double>(widget, "push"));
+        Set(widget, "push", 0.0); Call(widget, "ReceiveFire", hit, Now(widget)); Assert.Equal(0, Get<double>(widget, "push"));
+    });
+
+    [Fact]
+    public void CatalogReadsEveryPageAndARemovedSelectionFallsBack() => Ui(() => {
+        var names = Enumerable.Range(21, 9).Select(id => id + " Copy" + id).ToArray();
+        foreach (var name in names) File.Copy(room.Pet("10 Mochi"), room.Pet(name));
+        try {
+            var widget = Open(); var petIds = Get<List<int>>(widget, "petIds"); Until(() => petIds.Contains(29));
+            var pet = Get<ComboBox>(widget, "pet"); pet.SelectedIndex = petIds.IndexOf(29); var after = Get<int>(widget, "removedAfter");
+            File.Delete(room.Pet(names[8])); Call(widget, "RefreshCatalog");
+            Until(() => !petIds.Contains(29)); Assert.Equal(0, pet.SelectedIndex); Assert.True(Get<int>(widget, "removedAfter") > after);
+        } finally { foreach (var name in names) File.Delete(room.Pet(name)); }
+    });
 }
