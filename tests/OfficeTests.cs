@@ -340,7 +340,7 @@ public class OfficeTests : IClassFixture<Room> {
         Set(widget, "acknowledgedEffect", me.effectSeq); Assert.Null(Call(widget, "PendingEffect", me));
         me.effectSeq++; me.EffectStart -= 1920; Assert.Null(Call(widget, "PendingEffect", me));
         Set(widget, "fireTime", -5000L); Call(widget, "Fire"); Call(widget, "Fire"); Assert.Single(Get<FireShot[]>(widget, "fires"));
-        Call(widget, "ReceiveFire", new[] { new FireShot { source = "other" } }, Now(widget)); Assert.Single(Get<FireShot[]>(widget, "fires"));
+        Call(widget, "ReceiveFire", new[] { new FireShot { source = "other" } }, Now(widget)); Assert.Equal("me", Get<FireShot[]>(widget, "fires").Single().source);
         Call(widget, "RaiseShield"); var shield = Get<Dictionary<string, ShieldState>>(widget, "guards")["me"];
         Call(widget, "RaiseShield"); Assert.Same(shield, Get<Dictionary<string, ShieldState>>(widget, "guards")["me"]);
         var hit = new[] { new FireShot { source = "me", victim = "me", hit = 5, dir = -1 } };
@@ -350,10 +350,11 @@ public class OfficeTests : IClassFixture<Room> {
 
     [Fact]
     public void CatalogReadsEveryPageAndARemovedSelectionFallsBack() => Ui(() => {
+        var widget = Open(); var petIds = Get<List<int>>(widget, "petIds"); Until(() => petIds.Contains(10) && !Get<bool>(widget, "readingCatalog"));
         var names = Enumerable.Range(21, 9).Select(id => id + " Copy" + id).ToArray();
         foreach (var name in names) File.Copy(room.Pet("10 Mochi"), room.Pet(name));
         try {
-            var widget = Open(); var petIds = Get<List<int>>(widget, "petIds"); Until(() => petIds.Contains(29));
+            Call(widget, "RefreshCatalog"); Until(() => !Get<bool>(widget, "readingCatalog")); Assert.Contains(29, petIds);
             var pet = Get<ComboBox>(widget, "pet"); pet.SelectedIndex = petIds.IndexOf(29); var after = Get<int>(widget, "removedAfter");
             File.Delete(room.Pet(names[8])); Call(widget, "RefreshCatalog");
             Until(() => !petIds.Contains(29)); Assert.Equal(0, pet.SelectedIndex); Assert.True(Get<int>(widget, "removedAfter") > after);
