@@ -1,7 +1,7 @@
 /*
  * The widget's jobs, one test each, then the rules they rest on. Widgets are real windows under
- * Xvfb, built and driven on one UI thread per test through the program's own handlers, and talk to
- * the room stand-in that Room starts on OFFICE_SITE with a copy of stubs/room as its data.
+ * Xvfb, built and driven on one UI thread that all tests share, through the program's own handlers,
+ * and talk to the room stand-in that Room starts on OFFICE_SITE with a copy of stubs/room as its data.
  */
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,7 +31,7 @@ public sealed class Room : IDisposable {
     public string Pet(string name) => Path.Combine(Data, "pets", name + ".gif");
     public void Start() {
         var port = new Uri(Office.Site).Port;
-        stub = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Repository, "stubs/bin/Debug/net48/RoomService.exe") + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        stub = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Repository, "stubs/bin/Debug/net48/RoomService.exe") + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false });
         for (var tries = 0; ; tries++) try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) { if (tries > 100) throw; Thread.Sleep(100); }
     }
     public void Stop() { stub.Kill(); stub.WaitForExit(); }
@@ -78,6 +77,7 @@ public class OfficeTests : IClassFixture<Room> {
     static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, Any).GetValue(target);
     static void Set(object target, string name, object value) => target.GetType().GetField(name, Any).SetValue(target, value);
     static object Call(object target, string name, params object[] args) => typeof(Widget).GetMethod(name, Any).Invoke(target, args);
+    static long Now(Widget widget) => Get<Stopwatch>(widget, "clock").ElapsedMilliseconds;
     static Welcome Me(Widget widget) => Get<Welcome>(widget, "me");
     static RemoteAnimal Seen(Widget widget, Widget other) => Get<Dictionary<string, RemoteAnimal>>(widget, "peers").TryGetValue(Me(other).id, out var peer) ? peer : null;
     static bool Key(Widget widget, Keys key, bool repeat = false) => (bool)Call(widget, "ProcessCmdKey", Message.Create(widget.Handle, 0x100, (IntPtr)(int)key, (IntPtr)(repeat ? 0x40000000 : 0)), key);
@@ -99,7 +99,7 @@ public class OfficeTests : IClassFixture<Room> {
     /// </summary>
     static void TakeBall(Widget widget) {
         Until(() => { var ball = Get<RoomBall>(widget, "roomBall"); if (ball == null) return false; if (ball.owner == Me(widget).id) return true;
-            var at = ball.Position(Get<Stopwatch>(widget, "clock").ElapsedMilliseconds, out _); Me(widget).x = at.X; Me(widget).y = at.Y; return false; });
+            var at = ball.Position(Now(widget), out _); Me(widget).x = at.X; Me(widget).y = at.Y; return false; });
     }
 
     [Fact]
@@ -285,10 +285,9 @@ public class OfficeTests : IClassFixture<Room> {
     });
 
     // The rules the jobs rest on, on widgets that need not join: me, the ball and peers are set by hand.
-    static Widget Alone(double x = 100, double y = 200) {
-        var widget = new Widget(); Set(widget, "me", new Welcome { id = "me", x = x, y = y }); Set(widget, "travelDir", 1); return widget;
+    static Widget Alone() {
+        var widget = new Widget(); Set(widget, "me", new Welcome { id = "me", x = 100, y = 200 }); Set(widget, "travelDir", 1); return widget;
     }
-    static long Now(Widget widget) => Get<Stopwatch>(widget, "clock").ElapsedMilliseconds;
 
     [Fact]
     public void BallLeavesFastAndRestsAtRangeAlongItsAim() {
