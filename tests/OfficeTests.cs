@@ -40,7 +40,10 @@ public sealed class Room : IDisposable {
 
 public class OfficeTests : IClassFixture<Room> {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    static readonly string Saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PocketOffice");
+    /// <summary>
+    /// A file the widget saves, by the name of the static field that holds its path.
+    /// </summary>
+    static string Saved(string field) => (string)typeof(Widget).GetField(field, Any).GetValue(null);
     readonly Room room;
     public OfficeTests(Room room) { this.room = room; }
 
@@ -189,7 +192,7 @@ public class OfficeTests : IClassFixture<Room> {
 
     [Fact]
     public void GoalDisplayIsKeptAcrossRestarts() => Ui(() => {
-        File.Delete(Path.Combine(Saved, "goals.txt"));
+        File.Delete(Saved("GoalPath"));
         var first = Open(); var toggle = Get<ToolStripMenuItem>(first, "goalDisplay");
         Assert.True(toggle.Checked); toggle.PerformClick(); Assert.False(toggle.Checked);
         Assert.False(Get<ToolStripMenuItem>(Open(), "goalDisplay").Checked);
@@ -198,7 +201,7 @@ public class OfficeTests : IClassFixture<Room> {
 
     [Fact]
     public void BackdropIsChosenAndKeptAcrossRestarts() => Ui(() => {
-        File.Delete(Path.Combine(Saved, "backdrop.txt"));
+        File.Delete(Saved("BackdropPath"));
         var widget = Enter("Painter"); var menu = ((ToolStripMenuItem)MenuItem(widget, "내 배경 바꾸기")).DropDownItems;
         Item(menu, "투명").PerformClick();
         Assert.Equal(widget.TransparencyKey, widget.BackColor); Assert.True(Get<ToolStripMenuItem>(widget, "resizeBorder").Available);
@@ -217,12 +220,12 @@ public class OfficeTests : IClassFixture<Room> {
 
     [Fact]
     public void FlippedFacingIsKeptForThatPet() => Ui(() => {
-        File.Delete(Path.Combine(Saved, "facing", "2.txt"));
+        File.Delete((string)Call(null, "FacingPath", 2));
         var actor = Enter("Actor", 2); var watcher = Enter("Watcher");
         Assert.Equal(1, Me(actor).face); MenuItem(actor, "좌우 반전").PerformClick(); Assert.Equal(-1, Me(actor).face);
         Until(() => Seen(watcher, actor)?.face == -1);
         Assert.Equal(-1, Me(Enter("Again", 2)).face); Assert.Equal(1, Me(Enter("Other", 3)).face);
-        File.Delete(Path.Combine(Saved, "facing", "2.txt"));
+        File.Delete((string)Call(null, "FacingPath", 2));
     });
 
     [Fact]
@@ -248,7 +251,7 @@ public class OfficeTests : IClassFixture<Room> {
         Call(widget, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 60, 0));
         Call(widget, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, -48, 60, 0));
         Assert.Equal(new Rectangle(start.Right - 434, start.Y, 434, 154), widget.Bounds);
-        File.Delete(Path.Combine(Saved, "backdrop.txt"));
+        File.Delete(Saved("BackdropPath"));
     });
 
     [Fact]
