@@ -3,7 +3,7 @@
  * not the real service. It listens on http://127.0.0.1:<port>/ (port and data folder from the
  * command line, 8931 and stubs/room by default) and keeps one room in memory: the animals that
  * join and sync, their effects and chat, one ball, fireballs and shields, using the widget's own
- * shapes from group.cs and RoomBall.cs. Backdrops (backdrops/<id> <name>.png) and registered pets
+ * shapes from Office.cs and RoomBall.cs. Backdrops (backdrops/<id> <name>.png) and registered pets
  * (pets/<id> <name>.gif) are read from the data folder on each request, so files can be added and
  * removed while it runs.
  */
