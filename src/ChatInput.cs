@@ -32,7 +32,7 @@ public class ChatInput : TextBox {
             var wp = msg.WParam.ToInt64();
             // While an IME owns the key, WM_KEYDOWN carries VK_PROCESSKEY (229), so
             // ImmGetVirtualKey recovers the real key to detect Enter.
-            if (wp == 13 || (wp == 229 && (long)ImmGetVirtualKey(Handle) == 13)) {
+            if (wp == 13 || (wp == 229 && ImmGetVirtualKey(Handle) == 13)) {
                 // Bit 30 of lParam marks auto-repeat, so holding Enter submits once; repeats are
                 // still swallowed by the return below.
                 if ((msg.LParam.ToInt64() & 0x40000000) == 0) {

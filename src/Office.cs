@@ -85,5 +85,5 @@ public static class Office {
     /// <summary>
     /// TLS 1.2 is set before the form starts making requests.
     /// </summary>
-    [STAThread] static void Main() { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false); if (Type.GetType("Mono.Runtime") != null) System.Windows.Forms.Application.AddMessageFilter(new KeyRepeat()); System.Windows.Forms.Application.Run(new Widget()); }
+    [STAThread] static void Main() { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false); if (Type.GetType("Mono.Runtime") != null) System.Windows.Forms.Application.AddMessageFilter(new KeyRepeat()); System.Windows.Forms.Application.Run(new Widget()); }
 }

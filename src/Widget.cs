@@ -15,7 +15,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -213,10 +212,10 @@ public class Widget : Form {
         var studio = new Button { Text = "내 동물 등록…", Location = new Point(18, 116), Size = new Size(150, 30) };
         lobby.Controls.Add(studio);
         // If the browser cannot be started, a hint is placed in the lobby note instead.
-        studio.Click += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://widget-studio.example/#studio") { UseShellExecute = true }); } catch { note.Text = "웹 사무실의 ‘내 동물 등록’을 열어 주세요."; } };
+        studio.Click += (s, e) => { try { Process.Start(new ProcessStartInfo("https://widget-studio.example/#studio") { UseShellExecute = true }); } catch { note.Text = "웹 사무실의 ‘내 동물 등록’을 열어 주세요."; } };
         var manage = new Button { Text = "등록 캐릭터 관리", Location = new Point(180, 116), Size = new Size(166, 30) };
         lobby.Controls.Add(manage);
-        manage.Click += (s, e) => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://widget-studio.example/manage") { UseShellExecute = true }); } catch { note.Text = "웹 사무실에서 등록 캐릭터 관리를 열어 주세요."; } };
+        manage.Click += (s, e) => { try { Process.Start(new ProcessStartInfo("https://widget-studio.example/manage") { UseShellExecute = true }); } catch { note.Text = "웹 사무실에서 등록 캐릭터 관리를 열어 주세요."; } };
         // The first load of catalog and backdrops waits until the form is shown; then the catalog
         // is polled every 5 s.
         Shown += (s, e) => { RefreshCatalog(); RefreshBackdrops(); catalogTimer.Start(); };
@@ -331,7 +330,7 @@ public class Widget : Form {
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
         if (me == null) return base.ProcessCmdKey(ref msg, keyData);
         if (!chat.Visible) {
-            if ((keyData == Keys.S || keyData == Keys.D)) {
+            if (keyData == Keys.S || keyData == Keys.D) {
                 // S passes at once; D only records the press time, and the shot goes out from
                 // KeyUp.
                 if ((msg.LParam.ToInt64() & 0x40000000) == 0) { if (keyData == Keys.S) Kick(false); else charging = clock.ElapsedMilliseconds; }
@@ -601,7 +600,7 @@ public class Widget : Form {
                     remote.EffectStart = clock.ElapsedMilliseconds + peer.effectMs - 6 * 4 * 80; remote.Trail.Clear();
                 }
                 remote.message = peer.message;
-                peers[peer.id].ChatUntil = chatUntil;
+                remote.ChatUntil = chatUntil;
             }
             // Peers absent from this snapshot are dropped.
             foreach (var id in peers.Keys.Where(id => !present.Contains(id)).ToArray()) peers.Remove(id);
@@ -703,15 +702,15 @@ public class Widget : Form {
             if (resizeBorder.Checked) {
                 // The border is drawn in client pixels so it hugs the real window edge at any
                 // scale.
-                var next = e.Graphics.Save(); e.Graphics.ResetTransform();
+                var state = e.Graphics.Save(); e.Graphics.ResetTransform();
                 ControlPaint.DrawBorder(e.Graphics, ClientRectangle, Color.DarkSlateGray, ButtonBorderStyle.Solid);
-                e.Graphics.Restore(next);
+                e.Graphics.Restore(state);
             }
         }
         else e.Graphics.DrawImage(backdrops.TryGetValue(backdropId, out var room) && room != null ? room : roomImage, new Rectangle(0, 0, 480, 170), 0, 94, 480, 170, GraphicsUnit.Pixel);
         // A pending local kick is shown in place of the server ball.
         var shown = pendingKick ?? roomBall;
-        double age = 0;
+        double rolled = 0;
         var now = clock.ElapsedMilliseconds;
         // Milliseconds since the ball hit a goal, or −1 with no goal; nets use explosion frames
         // 1–15 for 900 ms.
@@ -727,14 +726,14 @@ public class Widget : Form {
         }
         // The ball disappears from 140 ms to 900 ms after a goal.
         if (blast >= 140 && blast < 900) shown = null;
-        var point = shown == null ? PointF.Empty : shown.Position(clock.ElapsedMilliseconds, out age);
+        var point = shown == null ? PointF.Empty : shown.Position(clock.ElapsedMilliseconds, out rolled);
         // Sorting by y paints lower animals over higher ones.
         foreach (var actor in peers.Values.Cast<Animal>().Concat(new Animal[] { me }).OrderBy(p => p.y)) {
             var x = (int)Math.Round(actor.x); var y = (int)Math.Round(actor.y) - 94;
             if (!desktop) e.Graphics.FillRectangle(Brushes.DimGray, x - 9, y - 2, 18, 3);
             // Walking animals alternate bob 0 and 1 every 125 ms.
-            var frame = (actor == me ? walking : ((RemoteAnimal)actor).Walking) ? (int)((tick / 125) % 2) : 0;
-            PaintPet(e.Graphics, actor, x, y, frame);
+            var bob = (actor == me ? walking : ((RemoteAnimal)actor).Walking) ? (int)((tick / 125) % 2) : 0;
+            PaintPet(e.Graphics, actor, x, y, bob);
             if (!desktop) {
                 var width = e.Graphics.MeasureString(actor.name, tagFont).Width + 5;
                 // Name tags are clamped inside the 480-wide field and no lower than 157, so the
@@ -746,18 +745,18 @@ public class Widget : Form {
         }
         DrawShields(e.Graphics, now);
         if (shown != null) {
-            // A ball held by the local animal is drawn at Feet with an age taken from the clock
-            // while walking and 0 when still.
-            if (shown.owner == me.id) { point = Feet(); age = walking ? now / 11.0 : 0; }
+            // A ball held by the local animal is drawn at Feet, rolled by the clock while walking
+            // and still when standing.
+            if (shown.owner == me.id) { point = Feet(); rolled = walking ? now / 11.0 : 0; }
             // A loose ball in flight gets five fading trail squares sampled 16 ms apart, coloured
             // by kind; samples from before the kick are skipped.
             if (shown.owner == null && now - shown.Start < shown.duration && blast < 0) for (int trail = 5; trail > 0; trail--) {
                 if (now - shown.Start < trail * 16) continue;
-                var old = shown.Position(now - trail * 16, out var oldAge);
+                var old = shown.Position(now - trail * 16, out _);
                 using (var brush = new SolidBrush(Color.FromArgb((6 - trail) * 28, shown.kind == "pass" ? Color.Aquamarine : shown.kind == "blast" ? Color.OrangeRed : Color.Gold)))
                     e.Graphics.FillRectangle(brush, (int)old.X - 2, (int)old.Y - 100, 5, 4);
             }
-            RoomBall.Draw(e.Graphics, point, age);
+            RoomBall.Draw(e.Graphics, point, rolled);
         }
         SportsArt(e.Graphics, now);
         foreach (var actor in peers.Values.Cast<Animal>().Concat(new Animal[] { me })) {
@@ -785,11 +784,11 @@ public class Widget : Form {
         if (chatBar.Visible) {
             // chatBar bounds and bubbleTipX are client pixels, so the transform is reset before
             // drawing the tail.
-            var next = e.Graphics.Save(); e.Graphics.ResetTransform();
+            var state = e.Graphics.Save(); e.Graphics.ResetTransform();
             var bottom = chatBar.Bottom - 1; var tip = bottom + 5;
             var points = new[] { new Point(bubbleTipX - 4, bottom), new Point(bubbleTipX, tip), new Point(bubbleTipX + 4, bottom) };
             e.Graphics.FillPolygon(Brushes.Cornsilk, points); e.Graphics.DrawLines(Pens.DimGray, points);
-            e.Graphics.Restore(next);
+            e.Graphics.Restore(state);
         }
         if (error != "") { e.Graphics.FillRectangle(Brushes.DarkSlateGray, 0, 0, 95, 16); e.Graphics.DrawString(error, tagFont, Brushes.White, 2, 1); }
     }
@@ -1040,12 +1039,11 @@ public class Widget : Form {
         // The charge ends before the checks, so a refused kick does not keep charging.
         charging = -1;
         if (me == null || chat.Visible || roomBall == null || pendingKick != null) return;
-        double _;
         var ball = roomBall.owner == me.id ? Feet() : roomBall.Position(now, out _);
         // The ball must be within 17 units (17² = 289).
         if (Math.Pow(ball.X - me.x, 2) + Math.Pow(ball.Y - me.y, 2) > 289) return;
         double dx = AimX;
-        var dy = (double)Vertical;
+        double dy = Vertical;
         var range = shoot ? 115 + 150 * charge : 69;
         var duration = shoot ? 740 + 240 * charge : 520;
         if (!shoot) {
